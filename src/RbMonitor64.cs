@@ -151,7 +151,7 @@ public class RbMonitor64 {
 			writePC = new PerformanceCounter(categoryLocalizedName, writeRateLocalizedName);
 			
 			return true;
-		}catch(InvalidOperationException e) {
+		}catch(Exception e) when (e is InvalidOperationException || e is ArgumentNullException) {
 			// Both counters are cleared together, so a null readPC alone marks them as unusable.
 			readPC = null;
 			writePC = null;

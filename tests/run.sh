@@ -103,6 +103,16 @@ ok=$?
 stop
 result $ok
 
+begin "names missing from 009"
+registry=$PWD/registry
+cp -r "$root/stubs/registry" .
+store "$registry" 009 1006 Other
+monitor
+waitfor 'sample; [[ $line =~ ^0\ 0\ counters_not_initialized\ \(-?[0-9]+\)\ [0-9]+$ ]]'
+ok=$?
+stop
+result $((ok + $?))
+
 begin stop
 monitor
 waitfor '[ -e outfile-rbmonitor.txt ]'
