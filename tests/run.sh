@@ -57,7 +57,7 @@ result() {
 	else
 		failed=$((failed + 1)); echo "FAILED: $name (line: '$line'; printed: '$(cat stdout.txt 2>/dev/null)')"
 	fi
-	cd "$root"
+	cd "$root" && rm -rf "$OLDPWD"
 }
 
 begin start
