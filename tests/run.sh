@@ -74,9 +74,10 @@ result $?
 begin sampling
 for i in $(seq 50); do echo "3000000 1000000"; sleep 0.2; done | MONO_REGISTRY_PATH=$registry mono "$root/bin/ReadyBoost.exe" > stdout.txt 2>&1 &
 pid=$!
-waitfor 'sample; read r w s n <<< "$line"; [ "$s" = counters_initialized ] && [ "$w" -gt 0 ] && [ "$r" -gt "$w" ]'
+rates='sample; read r w s n <<< "$line"; [ "$s" = counters_initialized ] && [ "$w" -gt 0 ] && [ "$r" -gt "$w" ]'
+waitfor "$rates"
 ok=$? first=$n
-waitfor 'sample; read r w s n <<< "$line"; [ "$s" = counters_initialized ] && [ "$w" -gt 0 ] && [ "$r" -gt "$w" ] && [ "$n" -gt "$first" ]'
+waitfor "$rates"' && [ "$n" -gt "$first" ]'
 ok=$((ok + $?))
 stop
 result $ok
@@ -93,25 +94,22 @@ ok=$((ok + $?))
 stop
 result $ok
 
-begin "counters unavailable"
-registry=$PWD/registry
-cp -r "$root/stubs/registry" .
-store "$registry" currentlanguage 1006 Anderes
-monitor
-waitfor 'sample; [[ $line =~ ^0\ 0\ counters_not_initialized\ \(-?[0-9]+\)\ [0-9]+$ ]]'
-ok=$?
-stop
-result $ok
+# unavailable NAME KEY INDEX NAME ...: with the shipped store but KEY's table replaced, the line reports
+# the counters as not initialized, and the monitor still stops on the done marker
+unavailable() {
+	begin "$1"
+	registry=$PWD/registry
+	cp -r "$root/stubs/registry" .
+	store "$registry" "${@:2}"
+	monitor
+	waitfor 'sample; [[ $line =~ ^0\ 0\ counters_not_initialized\ \(-?[0-9]+\)\ [0-9]+$ ]]'
+	local ok=$?
+	stop
+	result $((ok + $?))
+}
 
-begin "names missing from 009"
-registry=$PWD/registry
-cp -r "$root/stubs/registry" .
-store "$registry" 009 1006 Other
-monitor
-waitfor 'sample; [[ $line =~ ^0\ 0\ counters_not_initialized\ \(-?[0-9]+\)\ [0-9]+$ ]]'
-ok=$?
-stop
-result $((ok + $?))
+unavailable "counters unavailable" currentlanguage 1006 Anderes
+unavailable "names missing from 009" 009 1006 Other
 
 begin stop
 monitor
