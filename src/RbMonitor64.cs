@@ -190,7 +190,7 @@ public class RbMonitor64 {
 			if(countersEnglishToLocal.ContainsKey(perfData[i])) {
 				// The Counter value alternates index and name, so the index for the name at i sits
 				// at i-1; the loop starts at 1 to read pairs.
-				uint pcchNameBufferSize = Convert.ToUInt32(perfData[i-1]);
+				uint perfIndex = Convert.ToUInt32(perfData[i-1]);
 				
 				// get and write the localized counter name
 				StringBuilder counterCString = new StringBuilder(1024);
@@ -200,7 +200,7 @@ public class RbMonitor64 {
 				// the system's own display language; that localized name is what the
 				// PerformanceCounter constructor accepts. The return code is ignored, so a failed
 				// lookup leaves an empty name.
-				PdhLookupPerfNameByIndex(null, pcchNameBufferSize, counterCString, out counterCStringSize);
+				PdhLookupPerfNameByIndex(null, perfIndex, counterCString, out counterCStringSize);
 				
 				countersEnglishToLocal[ perfData[i] ] = counterCString.ToString();
 				Console.WriteLine(countersEnglishToLocal[ perfData[i] ]);
