@@ -94,16 +94,16 @@ public class RbMonitor64 {
 				
 				// if the performance counters are not initialized, try to init them every time the counter gets read
 				if(readPC == null) {
-					uint enumValue = 0;
+					uint objectListLength = 0;
 					// Enumerating objects with refresh set makes PDH reload its object list, so a
 					// category registered after start can be found by the following initCounters
 					// call.
-					int setupValue = PdhEnumObjects(null, null, null, out enumValue, 100, true);
+					int enumStatus = PdhEnumObjects(null, null, null, out objectListLength, 100, true);
 					
 					initCounters();
 					// The first two fields stay 0 so the reader can still parse the line; the PDH
 					// return code goes in parentheses for diagnosis.
-					twriter.WriteLine("0 0 counters_not_initialized (" + setupValue + ") " + writesCounter);
+					twriter.WriteLine("0 0 counters_not_initialized (" + enumStatus + ") " + writesCounter);
 				}else{
 					// get counter values
 					int readValue = 0;
