@@ -178,8 +178,7 @@ public class RbMonitor64 {
 		
 		
 		// get keyinfo
-		RegistryKey perfNamekey = Registry.LocalMachine;
-		perfNamekey = perfNamekey.OpenSubKey(perfNameKeyStr);
+		RegistryKey perfNamekey = Registry.LocalMachine.OpenSubKey(perfNameKeyStr);
 		
 		// get information from the keyinfo
 		string[] perfData = perfNamekey.GetValue(perfName) as string[];
