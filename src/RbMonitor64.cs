@@ -114,14 +114,14 @@ public class RbMonitor64 {
 						// the values then stay 0 for this sample.
 						readValue = (int)readPC.NextValue();
 						writeValue = (int)writePC.NextValue();
-					}catch(InvalidOperationException e) {
+					}catch(InvalidOperationException) {
 					}
 					
 					twriter.WriteLine(readValue + " " + writeValue + " counters_initialized " + writesCounter);
 				}
 				
 				twriter.Close();
-			}catch(IOException ioe) {
+			}catch(IOException) {
 				
 			}
 			// unlock lockFileWriting
